@@ -131,6 +131,9 @@ public class ConnSocketTests
         Assert.True(new ConnEndPoint(new SteamID(31)).IsSameConnection(new ConnEndPoint(new SteamID(31))));
         Assert.False(new ConnEndPoint(new SteamID(31)).IsSameConnection(new ConnEndPoint(new SteamID(32))));
 
+        Assert.True(new ConnEndPoint("255.255.255.255", 5000).IsBroadcast);
+        Assert.False(new ConnEndPoint("127.0.0.1", 5000).IsBroadcast);
+
         Assert.Throws<InvalidOperationException>(() => new ConnEndPoint("127.0.0.1", 5000).SteamID);
     }
 }

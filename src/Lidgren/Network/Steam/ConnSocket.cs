@@ -241,7 +241,7 @@ namespace Lidgren.Network.Steam
 
         public bool IsBroadcast
         {
-            get { return !m_steamId.HasValue && IPEndPoint.Address == IPAddress.Broadcast; }
+            get { return !m_steamId.HasValue && IPEndPoint.Address.Equals(IPAddress.Broadcast); }
         }
 
         public IPEndPoint IPEndPoint
