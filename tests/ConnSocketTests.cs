@@ -26,11 +26,6 @@ public class ConnSocketTests
         return new ConnSocket(new NetPeerConfiguration { LocalAddress = IPAddress.Loopback, Port = port });
     }
 
-    private static ConnEndPoint Address(ConnSocket socket)
-    {
-        return new ConnEndPoint(IPAddress.Loopback, socket.LocalEndPoint.IPEndPoint.Port);
-    }
-
     [Fact]
     public void UdpDatagramArrivesWholeWithSender()
     {
@@ -38,14 +33,14 @@ public class ConnSocketTests
         byte[] buffer = new byte[100];
         ConnEndPoint from = null;
 
-        Assert.Equal(3, a.SendTo(new byte[] { 1, 2, 3, 4 }, 3, Address(b)));
+        Assert.Equal(3, a.SendTo(new byte[] { 1, 2, 3, 4 }, 3, b.LocalEndPoint));
         Assert.True(b.Poll(1000000, SelectMode.SelectRead));
         Assert.Equal(3, b.Available);
         Assert.Equal(3, b.ReceiveFrom(buffer, ref from));
         Assert.Equal(new byte[] { 1, 2, 3, 0 }, buffer[0..4]);
-        Assert.Equal(Address(a), from);
+        Assert.Equal(a.LocalEndPoint, from);
 
-        a.SendTo(new byte[] { 9 }, 1, Address(b), true);
+        a.SendTo(new byte[] { 9 }, 1, b.LocalEndPoint, true);
         Assert.True(b.Poll(1000000, SelectMode.SelectRead));
         Assert.Equal(1, b.ReceiveFrom(buffer, ref from));
         Assert.Equal(9, buffer[0]);
@@ -62,7 +57,7 @@ public class ConnSocketTests
         ConnEndPoint from = null;
         try
         {
-            a.SendTo(new byte[] { 7 }, 1, Address(b));
+            a.SendTo(new byte[] { 7 }, 1, b.LocalEndPoint);
             Assert.True(b.Poll(1000000, SelectMode.SelectRead));
 
             ConnSocket.Steam = new ManagedSteam.Steam(userA);
@@ -77,7 +72,7 @@ public class ConnSocketTests
 
             Assert.Equal(1, b.ReceiveFrom(buffer, ref from));
             Assert.Equal(7, buffer[0]);
-            Assert.Equal(Address(a), from);
+            Assert.Equal(a.LocalEndPoint, from);
         }
         finally
         {
