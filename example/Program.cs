@@ -20,7 +20,7 @@ public static class Program
         byte[] buffer = new byte[1500];
         ConnEndPoint from = null;
 
-        a.SendTo(text, text.Length, new ConnEndPoint("127.0.0.1", b.LocalEndPoint.IPEndPoint.Port));
+        a.SendTo(text, text.Length, b.LocalEndPoint);
         b.Poll(1000000, SelectMode.SelectRead);
         int size = b.ReceiveFrom(buffer, ref from);
         Console.WriteLine("UDP: \"" + Encoding.UTF8.GetString(buffer, 0, size) + "\" from " + from);
