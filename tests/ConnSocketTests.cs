@@ -125,6 +125,7 @@ public class ConnSocketTests
         Assert.False(new ConnEndPoint("127.0.0.1", 5000).IsSameConnection(new ConnEndPoint("127.0.0.2", 5000)));
         Assert.True(new ConnEndPoint(new SteamID(31)).IsSameConnection(new ConnEndPoint(new SteamID(31))));
         Assert.False(new ConnEndPoint(new SteamID(31)).IsSameConnection(new ConnEndPoint(new SteamID(32))));
+        Assert.False(new ConnEndPoint("127.0.0.1", 5000).IsSameConnection(new ConnEndPoint(new SteamID(31))));
 
         Assert.True(new ConnEndPoint("255.255.255.255", 5000).IsBroadcast);
         Assert.False(new ConnEndPoint("127.0.0.1", 5000).IsBroadcast);

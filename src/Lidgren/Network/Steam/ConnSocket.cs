@@ -47,7 +47,15 @@ namespace Lidgren.Network.Steam
             m_socket.Blocking = false;
 
             m_endPt = new ConnEndPoint(conf.LocalAddress, conf.Port);
-            m_socket.Bind(m_endPt.IPEndPoint);
+            try
+            {
+                m_socket.Bind(m_endPt.IPEndPoint);
+            }
+            catch
+            {
+                m_socket.Close();
+                throw;
+            }
 
             try
             {
@@ -236,7 +244,7 @@ namespace Lidgren.Network.Steam
             if (m_steamId.HasValue)
                 return other.m_steamId.HasValue && m_steamId.Value == other.m_steamId.Value;
             else
-                return other.IPEndPoint.Address.Equals(this.IPEndPoint.Address);
+                return !other.m_steamId.HasValue && other.IPEndPoint.Address.Equals(this.IPEndPoint.Address);
         }
 
         public bool IsBroadcast
