@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 public struct NetGameConfiguration
 {
-    public System.Net.IPAddress NetIPAddress { get; private set; }
+    public IPAddress NetIPAddress { get; private set; }
     public AddressFamily NetAddressFamily { get; private set; }
 
     /// <summary>

@@ -112,9 +112,8 @@ namespace Lidgren.Network.Steam
         {
             if (steamNet != null)
             {
-                uint packetSize = 0;
                 // A pending relay packet returns true at once, without waiting on the socket.
-                if (steamNet.IsP2PPacketAvailable(out packetSize, 0))
+                if (steamNet.IsP2PPacketAvailable(out _, 0))
                     return true;
             }
 
@@ -137,8 +136,7 @@ namespace Lidgren.Network.Steam
 
             // The field is passed by ref so the socket writes the sender's IP address into the
             // endpoint.
-            int bytesReceived = m_socket.ReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remoteEP.m_ipEndPt);
-            return bytesReceived;
+            return m_socket.ReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remoteEP.m_ipEndPt);
         }
 
         public unsafe int SendTo(byte[] buffer, int size, ConnEndPoint remoteEP, bool noFragment = false)
